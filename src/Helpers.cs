@@ -600,6 +600,11 @@ namespace GovPortalsApp
             return GetAllGovCertificates(true);
         }
 
+        public static bool IsGovIssuer(string issuer)
+        {
+            return issuer.Contains("ГосСУОК") || issuer.Contains("pki.gov.by") || issuer.Contains("НЦЭУ");
+        }
+
         public static List<CertInfo> GetAllGovCertificates(bool requirePhysicalUsb)
         {
             var list = new List<CertInfo>();
@@ -610,7 +615,7 @@ namespace GovPortalsApp
                 foreach (var cert in store.Certificates)
                 {
                     var issuer = cert.Issuer;
-                    if (issuer.Contains("ГосСУОК") || issuer.Contains("pki.gov.by") || issuer.Contains("НЦЭУ"))
+                    if (IsGovIssuer(issuer))
                     {
                         bool isPhysicallyInserted = CryptoHelper.IsTokenPhysicallyInserted(cert);
                         if (requirePhysicalUsb && !isPhysicallyInserted) continue;

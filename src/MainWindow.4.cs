@@ -338,8 +338,8 @@ namespace GovPortalsApp
 
         /// <summary>
         /// Browser preference order: Chrome in the machine-wide then per-user locations, then Edge,
-        /// then the default handler for the URL. This method runs on pool threads, yet its catch
-        /// calls ShowToast directly.
+        /// then the default handler for the URL. This method runs on pool threads, so its catch
+        /// marshals the error toast through the Dispatcher.
         /// </summary>
         private void OpenBrowser(string url)
         {
@@ -365,7 +365,7 @@ namespace GovPortalsApp
                 ProcessStartInfo psi = new ProcessStartInfo(url);
                 psi.UseShellExecute = true;
                 Process.Start(psi);
-            } catch (Exception ex) { ShowToast("Ошибка запуска: " + ex.Message); }
+            } catch (Exception ex) { this.Dispatcher.Invoke(new Action(delegate { ShowToast("Ошибка запуска: " + ex.Message); })); }
         }
 
         // ==========================================

@@ -484,5 +484,164 @@ namespace GovPortalsApp
                 anSkuCard.Visibility = Visibility.Collapsed;
             }
         }
+
+        private string FmtByn(decimal v)
+        {
+            return v.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) + " BYN";
+        }
+
+        // One KPI line: title and grey subtitle on the left, the coloured figure on the right.
+        private void AddKpiPairRow(StackPanel panel, string title, string value, string colorHex, string subtitle)
+        {
+            Grid row = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            StackPanel left = new StackPanel();
+            left.Children.Add(new TextBlock { Text = title, FontSize = 12, FontWeight = FontWeights.SemiBold, Foreground = GetBrush("#3A3A3C"), TextWrapping = TextWrapping.Wrap });
+            if (!string.IsNullOrEmpty(subtitle)) left.Children.Add(new TextBlock { Text = subtitle, FontSize = 10.5, Foreground = GetBrush("#8E8E93"), TextWrapping = TextWrapping.Wrap });
+            row.Children.Add(left);
+            TextBlock val = new TextBlock { Text = value, FontSize = 13.5, FontWeight = FontWeights.Bold, Foreground = GetBrush(colorHex), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
+            Grid.SetColumn(val, 1);
+            row.Children.Add(val);
+            panel.Children.Add(row);
+        }
+
+        private void AddAnalyticsSkuHeader()
+        {
+            AddAnalyticsSkuCells(new[] { "Артикул", "Прод. / возвр.", "Выкуп", "К перечисл.", "Прибыль" }, null, true, null);
+        }
+
+        private void AddAnalyticsSkuRow(SkuUnitStats s)
+        {
+            string article = !string.IsNullOrEmpty(s.Article) ? s.Article : s.Barcode;
+            AddAnalyticsSkuCells(new[] { article, s.SaleQty + " / " + s.ReturnQty, s.BuyoutPercent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%",
+                s.ToPayGoods.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), s.NetProfit.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) },
+                s.NetProfit >= 0 ? "#16A34A" : "#DC2626", false, s.Title);
+        }
+
+        // Columns: article (stretched), then four right-aligned figures; the last one takes the
+        // given colour.
+        private void AddAnalyticsSkuCells(string[] texts, string lastColorHex, bool header, string tooltip)
+        {
+            Grid row = new Grid { Margin = new Thickness(4, 2, 4, 2), ToolTip = tooltip };
+            double[] widths = { 0, 80, 56, 80, 80 };
+            for (int i = 0; i < texts.Length; i++)
+            {
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = i == 0 ? new GridLength(1, GridUnitType.Star) : new GridLength(widths[i]) });
+                TextBlock tb = new TextBlock
+                {
+                    Text = texts[i], FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis,
+                    FontWeight = header || i == texts.Length - 1 ? FontWeights.SemiBold : FontWeights.Normal,
+                    Foreground = GetBrush(header ? "#8E8E93" : (i == texts.Length - 1 ? lastColorHex : "#1C1C1E")),
+                    HorizontalAlignment = i == 0 ? HorizontalAlignment.Left : HorizontalAlignment.Right
+                };
+                Grid.SetColumn(tb, i);
+                row.Children.Add(tb);
+            }
+            anSkuRowsStack.Children.Add(row);
+        }
+
+        /// <summary>
+        /// Purchase cost per SKU: one "артикул = цена" line per SKU known from the saved costs and
+        /// the current snapshot; lines that do not parse are skipped on saving.
+        /// </summary>
+        private void OpenSkuCostsWindow()
+        {
+            Window win = new Window
+            {
+                Title = "Себестоимость SKU",
+                Width = 470, Height = 600,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                Owner = this,
+                Background = new SolidColorBrush(Color.FromRgb(242, 242, 247))
+            };
+            StackPanel panel = new StackPanel { Margin = new Thickness(20) };
+            panel.Children.Add(new TextBlock { Text = "💰 Закупочная цена за 1 шт", FontSize = 20, FontWeight = FontWeights.Bold, Foreground = GetBrush("#1C1C1E"), Margin = new Thickness(0, 0, 0, 6) });
+            panel.Children.Add(new TextBlock { Text = "Строка: артикул = цена в BYN. Пустые и ошибочные строки не сохраняются.", FontSize = 12, Foreground = GetBrush("#636366"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
+
+            Dictionary<string, decimal> costs = anSkuCosts ?? new Dictionary<string, decimal>();
+            List<string> articles = costs.Keys.ToList();
+            if (anCurrentSnapshot != null)
+            {
+                foreach (SkuUnitStats s in anCurrentSnapshot.Skus)
+                {
+                    string key = !string.IsNullOrEmpty(s.Article) ? s.Article : s.Barcode;
+                    if (!articles.Contains(key, StringComparer.OrdinalIgnoreCase)) articles.Add(key);
+                }
+            }
+            TextBox box = new TextBox
+            {
+                Text = string.Join("\r\n", articles.Select(a => a + " = " + (costs.ContainsKey(a) ? costs[a].ToString(System.Globalization.CultureInfo.InvariantCulture) : ""))),
+                AcceptsReturn = true,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                Height = 380,
+                FontSize = 12,
+                Padding = new Thickness(8, 6, 8, 6),
+                Background = Brushes.White,
+                BorderBrush = GetBrush("#D1D1D6"),
+                BorderThickness = new Thickness(1)
+            };
+            panel.Children.Add(box);
+
+            Button saveBtn = CreateIOSButton("Сохранить и пересчитать", "#7C3AED", delegate
+            {
+                Dictionary<string, decimal> parsed = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
+                foreach (string line in box.Text.Split('\n'))
+                {
+                    int eq = line.IndexOf('=');
+                    if (eq <= 0) continue;
+                    string article = line.Substring(0, eq).Trim();
+                    decimal price;
+                    string raw = line.Substring(eq + 1).Trim().Replace(",", ".");
+                    if (article.Length == 0 || !decimal.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out price) || price < 0m) continue;
+                    parsed[article] = price;
+                }
+                anSkuCosts = parsed;
+                AnalyticsEngine.SaveSkuCosts(anSkuCosts);
+                UpdateSkuCostBadge();
+                win.Close();
+                RecalculateAnalytics();
+                ShowToast("✓ Себестоимость сохранена для " + parsed.Count + " артикулов");
+            });
+            saveBtn.Margin = new Thickness(0, 12, 0, 0);
+            panel.Children.Add(saveBtn);
+
+            win.Content = panel;
+            win.ShowDialog();
+        }
+
+        private void ExportAnalyticsReport()
+        {
+            if (anCurrentSnapshot == null || anLoadedFiles.Count == 0)
+            {
+                ShowToast("⚠\uFE0F Сначала загрузите отчёты WB или выписку банка");
+                return;
+            }
+            try
+            {
+                string path = Path.Combine(Path.GetDirectoryName(anLoadedFiles[0]), "Сводка_WB_1С_" + DateTime.Now.ToString("yyyy-MM-dd_HHmm") + ".xlsx");
+                AnalyticsEngine.ExportToXlsx(anCurrentSnapshot, path);
+                anLastExportPath = path;
+                WaybillEngine.OpenFileWithShell(path);
+                ShowToast("✓ Excel-сводка сохранена: " + Path.GetFileName(path));
+            }
+            catch (Exception ex)
+            {
+                ShowToast("❌ Ошибка выгрузки: " + ex.Message);
+            }
+        }
+
+        private void OpenAnalyticsFolder()
+        {
+            string folder = anLastExportPath != null ? Path.GetDirectoryName(anLastExportPath)
+                : anLoadedFiles.Count > 0 ? Path.GetDirectoryName(anLoadedFiles[0]) : null;
+            if (folder == null)
+            {
+                ShowToast("⚠\uFE0F Загрузите файлы или выгрузите сводку — тогда откроется их папка");
+                return;
+            }
+            try { WaybillEngine.OpenFileWithShell(folder); }
+            catch (Exception ex) { ShowToast("Ошибка открытия папки: " + ex.Message); }
+        }
     }
 }

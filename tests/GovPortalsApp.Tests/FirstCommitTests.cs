@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace GovPortalsApp.Tests
+{
+    public class FirstCommitTests
+    {
+        [Fact]
+        public void UnpLookupRejectsEightDigits()
+        {
+            UnpResult res = UnpChecker.Lookup("1912-3456");
+            Assert.False(res.Success);
+            Assert.Equal("Введите ровно 9 цифр УНП (например: 191771556)", res.ErrorMessage);
+        }
+
+        [Fact]
+        public void RegistryMergesSavesAndLoadsKeys()
+        {
+            CertRegistryManager.SaveRegistry(new List<CertInfo>());
+            DateTime now = DateTime.Now;
+            List<CertInfo> fresh = new List<CertInfo>
+            {
+                new CertInfo { Thumbprint = "AAA", OrgName = "ООО Альфа", PersonName = "Петров", ValidTo = now.AddDays(100), DaysRemaining = 100, IsValid = true, IsCompany = true, LastSeen = "01.12.2026 10:00" },
+                new CertInfo { Thumbprint = "BBB", OrgName = "ИП Бета", ValidTo = now.AddDays(200), DaysRemaining = 200, IsValid = true, IsPhysicallyConnected = true },
+                new CertInfo { Thumbprint = "CCC", OrgName = "ООО Гамма", ValidTo = now.AddDays(-5), DaysRemaining = -5, IsValid = true }
+            };
+
+            Assert.Equal(new[] { "BBB", "CCC", "AAA" }, CertRegistryManager.MergeAndGetAll(fresh).Select(c => c.Thumbprint));
+
+            List<CertInfo> loaded = CertRegistryManager.LoadRegistry();
+            Assert.Equal(new[] { "BBB", "CCC", "AAA" }, loaded.Select(c => c.Thumbprint));
+            Assert.Equal(new[] { true, false, true }, loaded.Select(c => c.IsValid));
+            Assert.All(loaded, c => Assert.False(c.IsPhysicallyConnected));
+            Assert.Equal(("ООО Альфа", "Петров", true, "01.12.2026 10:00"), (loaded[2].OrgName, loaded[2].PersonName, loaded[2].IsCompany, loaded[2].LastSeen));
+        }
+    }
+}
