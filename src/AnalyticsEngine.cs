@@ -117,7 +117,8 @@ namespace GovPortalsApp
             return snap;
         }
 
-        private static string SkuKey(SkuUnitStats s)
+        // The key a SKU is known by, here and in the cost window: article, else barcode.
+        internal static string SkuKey(SkuUnitStats s)
         {
             return !string.IsNullOrEmpty(s.Article) ? s.Article : s.Barcode;
         }

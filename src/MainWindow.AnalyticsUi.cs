@@ -513,8 +513,7 @@ namespace GovPortalsApp
 
         private void AddAnalyticsSkuRow(SkuUnitStats s)
         {
-            string article = !string.IsNullOrEmpty(s.Article) ? s.Article : s.Barcode;
-            AddAnalyticsSkuCells(new[] { article, s.SaleQty + " / " + s.ReturnQty, s.BuyoutPercent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%",
+            AddAnalyticsSkuCells(new[] { AnalyticsEngine.SkuKey(s), s.SaleQty + " / " + s.ReturnQty, s.BuyoutPercent.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "%",
                 s.ToPayGoods.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), s.NetProfit.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) },
                 s.NetProfit >= 0 ? "#16A34A" : "#DC2626", false, s.Title);
         }
@@ -565,7 +564,7 @@ namespace GovPortalsApp
             {
                 foreach (SkuUnitStats s in anCurrentSnapshot.Skus)
                 {
-                    string key = !string.IsNullOrEmpty(s.Article) ? s.Article : s.Barcode;
+                    string key = AnalyticsEngine.SkuKey(s);
                     if (!articles.Contains(key, StringComparer.OrdinalIgnoreCase)) articles.Add(key);
                 }
             }
