@@ -8,6 +8,8 @@ namespace GovPortalsApp
     public static class CertRegistryManager
     {
         private static readonly object _syncLock = new object();
+        // Set when the last LoadRegistry could not read an existing file; the merge then keeps that file.
+        private static bool _lastLoadFailed;
 
         private static string GetRegistryFilePath()
         {
@@ -22,6 +24,7 @@ namespace GovPortalsApp
             lock (_syncLock)
             {
                 List<CertInfo> list = new List<CertInfo>();
+                _lastLoadFailed = false;
                 try
                 {
                     string path = GetRegistryFilePath();
@@ -56,7 +59,7 @@ namespace GovPortalsApp
                         }
                     }
                 }
-                catch { }
+                catch { _lastLoadFailed = true; }
                 return list;
             }
         }
@@ -122,7 +125,7 @@ namespace GovPortalsApp
                     return a.DaysRemaining.CompareTo(b.DaysRemaining);
                 });
 
-                SaveRegistry(merged);
+                if (!_lastLoadFailed) SaveRegistry(merged);
                 return merged;
             }
         }

@@ -5,11 +5,68 @@ using System.Net;
 using System.Threading;
 using System.Collections.Generic;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 
 namespace GovPortalsApp
 {
     public static class ComponentInstaller
     {
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, ref Guid pgActionID, ref WinTrustData pWVTData);
+
+        // A found installer is started only when its Authenticode signature is intact and chains
+        // to a trusted publisher (WinVerifyTrust, no UI). Any failure counts as untrusted.
+        public static bool IsTrustedSigned(string path)
+        {
+            IntPtr pFile = IntPtr.Zero;
+            try
+            {
+                WinTrustFileInfo file = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = path };
+                pFile = Marshal.AllocHGlobal(file.cbStruct);
+                Marshal.StructureToPtr(file, pFile, false);
+                // WTD_UI_NONE, WTD_REVOKE_NONE, WTD_CHOICE_FILE
+                WinTrustData data = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, fdwRevocationChecks = 0, dwUnionChoice = 1, pFile = pFile };
+                Guid verifyV2 = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+                return WinVerifyTrust(new IntPtr(-1), ref verifyV2, ref data) == 0;
+            }
+            catch { return false; }
+            finally
+            {
+                if (pFile != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                    Marshal.FreeHGlobal(pFile);
+                }
+            }
+        }
+
         private static List<string> GetUserSearchDirs()
         {
             List<string> dirs = new List<string>();
@@ -74,7 +131,8 @@ namespace GovPortalsApp
 
                             if (Directory.Exists(extractPath))
                             {
-                                try { Directory.Delete(extractPath, true); } catch { }
+                                // A folder still in use is left alone and the archive goes to a fresh one.
+                                try { Directory.Delete(extractPath, true); } catch { extractPath += "_" + DateTime.Now.Ticks; }
                             }
                             ZipFile.ExtractToDirectory(localPath, extractPath);
 
@@ -91,6 +149,12 @@ namespace GovPortalsApp
 
                         if (exePath != null && File.Exists(exePath))
                         {
+                            if (!IsTrustedSigned(exePath))
+                            {
+                                if (onCompleted != null)
+                                    onCompleted(false, "Установщик " + Path.GetFileName(exePath) + " не подписан доверенным издателем, запуск отменён.");
+                                return;
+                            }
                             if (onProgress != null) onProgress("Запуск мастера установки ГосСУОК...", 100);
                             Process.Start(new ProcessStartInfo(exePath) { UseShellExecute = true });
 
@@ -146,6 +210,12 @@ namespace GovPortalsApp
                     string localPath = FindLocalAvTunInstaller();
                     if (localPath != null && File.Exists(localPath))
                     {
+                        if (!IsTrustedSigned(localPath))
+                        {
+                            if (onCompleted != null)
+                                onCompleted(false, "Установщик " + Path.GetFileName(localPath) + " не подписан доверенным издателем, запуск отменён.");
+                            return;
+                        }
                         if (onProgress != null) onProgress("Запуск установщика AvTunProxy...", 100);
                         Process.Start(new ProcessStartInfo(localPath) { UseShellExecute = true });
 

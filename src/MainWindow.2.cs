@@ -104,6 +104,14 @@ namespace GovPortalsApp
                     // a variable cannot be read inside its own initializer.
                     btnInstall = CreateIOSButton("📥  Скачать и установить ПО ГосСУОК (38 МБ)", "#007AFF", delegate
                     {
+                        // Once Avest is installed, a press only checks the installation.
+                        if (SystemDiagnoser.IsAvestInstalled())
+                        {
+                            statusLabel.Visibility = Visibility.Visible;
+                            statusLabel.Text = "✓ ПО ГосСУОК установлено";
+                            RefreshStatuses();
+                            return;
+                        }
                         btnInstall.IsEnabled = false;
                         progressBar.Visibility = Visibility.Visible;
                         statusLabel.Visibility = Visibility.Visible;
@@ -133,8 +141,8 @@ namespace GovPortalsApp
                                     if (success)
                                     {
                                         // After a success the same button stays in place with a
-                                        // new caption. Pressing it runs the download and install
-                                        // again, with the same handler.
+                                        // new caption. Pressing it checks the installation, or
+                                        // starts the installer again while Avest is missing.
                                         btnInstall.Content = "🔄  Проверить установку";
                                         statusLabel.Text = "✓ " + msg;
                                         statusLabel.Foreground = GetBrush("#34C759");
@@ -537,11 +545,13 @@ namespace GovPortalsApp
             // avestOk is read once, when the card is built, and the step's delegate captures that
             // value. An install made later does not change this step until the card is rebuilt.
             bool avestOk = SystemDiagnoser.IsAvestInstalled();
+            bool avestBusy = false;
             sp.Children.Add(CreateWizardStep("1. ПО «Авест» (ГосСУОК):", avestOk ? "Установлено ✓" : "Скачать и установить (38 МБ)", avestOk, delegate
             {
-                // The button stays clickable when the step is already done, so the delegate has to
-                // return early itself.
-                if (avestOk) return;
+                // The button stays clickable when the step is already done or still running, so
+                // the delegate has to return early itself.
+                if (avestOk || avestBusy) return;
+                avestBusy = true;
                 ShowToast("📥 Загрузка ПО ГосСУОК с официального сервера nces.by...");
                 // Progress reports are dropped here, and this step shows only a start toast and a
                 // result toast. The result is marshalled because it may arrive off the UI thread.
@@ -549,6 +559,7 @@ namespace GovPortalsApp
                 {
                     this.Dispatcher.Invoke(delegate
                     {
+                        avestBusy = false;
                         ShowToast(ok ? "✓ " + m : "⚠️ " + m);
                         RefreshStatuses();
                     });
@@ -572,6 +583,11 @@ namespace GovPortalsApp
                 {
                     try
                     {
+                        if (!ComponentInstaller.IsTrustedSigned(localNT))
+                        {
+                            ShowToast("⚠️ Установщик " + System.IO.Path.GetFileName(localNT) + " не подписан доверенным издателем, запуск отменён.");
+                            return;
+                        }
                         // Process.Start hands the found path to the shell, which launches it. A
                         // failure to start is caught and shown as a toast, not rethrown.
                         System.Diagnostics.Process.Start(localNT);

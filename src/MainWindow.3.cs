@@ -195,7 +195,6 @@ namespace GovPortalsApp
             Button refreshWinBtn = CreateIOSButton("🔄 Из Windows", "#007AFF", () =>
             {
                 RefreshRegistryTab(true);
-                ShowToast("✓ Ключи подтянуты из хранилища Windows");
             });
             refreshWinBtn.Height = 36;
             refreshWinBtn.FontSize = 12;
@@ -280,6 +279,7 @@ namespace GovPortalsApp
                     // "Всего в базе: 0".
                     registrySummaryText.Text = string.Format("Всего в базе: {0}  •  В USB сейчас: {1}  •  Истекает ≤30 дн.: {2}",
                         merged.Count, connectedCount, expiringCount);
+                    if (scanAllWindowsStore) ShowToast("✓ Ключи подтянуты из хранилища Windows");
 
                     if (merged.Count == 0)
                     {
@@ -466,7 +466,7 @@ namespace GovPortalsApp
                                 try {
                                     Clipboard.SetText(report);
                                     ShowToast("✓ Реквизиты скопированы");
-                                } catch {}
+                                } catch { ShowToast("⚠️ Буфер обмена занят другой программой, реквизиты не скопированы"); }
                             });
                             copyBtn.Foreground = GetBrush("#007AFF");
                             copyBtn.Height = 34;
@@ -484,8 +484,8 @@ namespace GovPortalsApp
             // Запуск проверки по нажатию Enter в поле ввода УНП
             unpInputBox.KeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) {
                 // Enter runs the same closure as the button, so both paths share the disable,
-                // clear and result logic.
-                if (e.Key == System.Windows.Input.Key.Return) runLookup();
+                // clear and result logic; while a lookup runs (button disabled) Enter is ignored.
+                if (e.Key == System.Windows.Input.Key.Return && checkBtn.IsEnabled) runLookup();
             };
 
             Grid.SetColumn(inputBox, 0);
@@ -562,6 +562,7 @@ namespace GovPortalsApp
                     {
                         online = true;
                     }
+                    if (errResp != null) errResp.Close();
                 }
                 catch
                 {

@@ -185,17 +185,24 @@ namespace GovPortalsApp
             Grid.SetColumn(wbOutputFolderBox, 0); outRow.Children.Add(wbOutputFolderBox);
             var btnOpenFolder = CreateSmallPillButton("📂 Открыть", "#F2F2F7", "#1C1C1E");
             // An empty path is ignored; a missing folder is created before opening so the shell
-            // has something to show.
+            // has something to show. A path that cannot be created or opened is shown as a toast.
             btnOpenFolder.Click += (s, a) =>
             {
                 string path = wbOutputFolderBox.Text.Trim();
                 if (!string.IsNullOrEmpty(path))
                 {
-                    if (!Directory.Exists(path))
+                    try
                     {
-                        Directory.CreateDirectory(path);
+                        if (!Directory.Exists(path))
+                        {
+                            Directory.CreateDirectory(path);
+                        }
+                        WaybillEngine.OpenFileWithShell(path);
                     }
-                    WaybillEngine.OpenFileWithShell(path);
+                    catch (Exception ex)
+                    {
+                        ShowToast("⚠️ Не удалось открыть папку: " + ex.Message);
+                    }
                 }
             };
             Grid.SetColumn(btnOpenFolder, 2); outRow.Children.Add(btnOpenFolder);

@@ -283,15 +283,15 @@ namespace GovPortalsApp
             foreach (string raw in paths)
             {
                 if (string.IsNullOrEmpty(raw)) continue;
-                // A dropped folder is expanded recursively. Its results are not re-checked by
-                // extension, and Directory.GetFiles treats a three-letter pattern like "*.zip" as
-                // a prefix match, so ".zipx" files would also come in.
+                // A dropped folder is expanded recursively. Directory.GetFiles treats a three-letter
+                // pattern like "*.zip" as a prefix match, so ".zipx" files are filtered out here.
                 if (Directory.Exists(raw))
                 {
                     // Папка за квартал: забираем все отчёты WB и выписки из папки и подпапок.
                     try
                     {
-                        expanded.AddRange(Directory.GetFiles(raw, "*.zip", SearchOption.AllDirectories));
+                        expanded.AddRange(Directory.GetFiles(raw, "*.zip", SearchOption.AllDirectories)
+                            .Where(f => f.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)));
                         expanded.AddRange(Directory.GetFiles(raw, "*.xlsx", SearchOption.AllDirectories));
                     }
                     catch { }

@@ -93,6 +93,7 @@ namespace GovPortalsApp
                 {
                     res.ErrorMessage = "Сервер ГРП МНС временно недоступен: " + ex.Message;
                 }
+                if (httpResp != null) httpResp.Close();
                 return res;
             }
             catch (Exception ex)

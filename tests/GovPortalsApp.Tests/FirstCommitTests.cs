@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace GovPortalsApp.Tests
@@ -34,6 +37,31 @@ namespace GovPortalsApp.Tests
             Assert.Equal(new[] { true, false, true }, loaded.Select(c => c.IsValid));
             Assert.All(loaded, c => Assert.False(c.IsPhysicallyConnected));
             Assert.Equal(("ООО Альфа", "Петров", true, "01.12.2026 10:00"), (loaded[2].OrgName, loaded[2].PersonName, loaded[2].IsCompany, loaded[2].LastSeen));
+        }
+
+        [Fact]
+        public void UnsignedInstallerInDownloadsIsNotStarted()
+        {
+            string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            Directory.CreateDirectory(downloads);
+            string installer = Path.Combine(downloads, "AvPKISetup.exe");
+            string marker = Path.Combine(downloads, "started.txt");
+            File.WriteAllText(installer, "#!/bin/sh\necho started > \"" + marker + "\"\n");
+            Process.Start("chmod", "+x \"" + installer + "\"").WaitForExit();
+            try
+            {
+                bool ok = true;
+                ManualResetEvent done = new ManualResetEvent(false);
+                ComponentInstaller.DownloadAndInstallGossuok(delegate(string s, int p) { }, delegate(bool success, string msg) { ok = success; done.Set(); });
+                Assert.True(done.WaitOne(10000));
+                Thread.Sleep(1000);
+                Assert.False(ok);
+                Assert.False(File.Exists(marker));
+            }
+            finally
+            {
+                File.Delete(installer);
+            }
         }
     }
 }
