@@ -12,7 +12,7 @@ using System.Collections.Generic;
 
 namespace GovPortalsApp
 {
-    // 1. Системный прокси WinINet
+    // Системный прокси WinINet
     public class WinINetHelper
     {
         [DllImport("wininet.dll", SetLastError = true)]
@@ -83,7 +83,7 @@ namespace GovPortalsApp
         public string LastSeen { get; set; }
     }
 
-    // 2. Проверка наличия токена/флешки
+    // Проверка наличия токена/флешки
     public class CryptoHelper
     {
         public const uint CRYPT_ACQUIRE_SILENT_FLAG = 0x00000040;
@@ -133,7 +133,7 @@ namespace GovPortalsApp
         }
     }
 
-    // 3. Настройка Edge IE Mode и реестровых политик
+    // Настройка Edge IE Mode и реестровых политик
     public class EdgeHelper
     {
         private static string GetSiteListXmlPath()
@@ -301,7 +301,7 @@ namespace GovPortalsApp
         }
     }
 
-    // 5. Инспектор окружения
+    // Инспектор окружения
     public class SystemDiagnoser
     {
         public static string FindNTClientPath()
@@ -322,10 +322,10 @@ namespace GovPortalsApp
             if (path == null) return "Не установлена";
             try
             {
-                string asarConfig = Path.Combine(Path.GetDirectoryName(path), "components.xml");
-                if (File.Exists(asarConfig))
+                string componentsXmlPath = Path.Combine(Path.GetDirectoryName(path), "components.xml");
+                if (File.Exists(componentsXmlPath))
                 {
-                    var lines = File.ReadAllLines(asarConfig);
+                    var lines = File.ReadAllLines(componentsXmlPath);
                     foreach (var line in lines)
                     {
                         if (line.Contains("<ApplicationVersion>"))
@@ -505,8 +505,7 @@ namespace GovPortalsApp
                     var p = Process.Start(startInfo);
                     if (p != null) p.WaitForExit(10000);
                     
-                    string dummy;
-                    return CheckHostsFile(out dummy);
+                    return CheckHostsFile(out _);
                 }
             }
             catch { return false; }
@@ -736,8 +735,7 @@ namespace GovPortalsApp
             
             EdgeHelper.EnsureTrustedSitesAndActiveX();
 
-            string dummy;
-            if (!CheckHostsFile(out dummy))
+            if (!CheckHostsFile(out _))
             {
                 CleanHostsFile();
             }

@@ -378,7 +378,7 @@ namespace GovPortalsApp
         }
 
         // ==========================================
-        // ВКЛАДКА 2: НАКЛАДНАЯ ТН-2 (WB GI MK + excel)
+        // ВКЛАДКА НАКЛАДНАЯ ТН-2 (WB GI MK + excel)
         // ==========================================
         private void BuildWaybillsTab(StackPanel container)
         {

@@ -278,7 +278,7 @@ namespace GovPortalsApp
             tabToolsPanel.Children.Add(CreateFirstRunWizardCard());
             mainStack.Children.Add(tabToolsPanel);
 
-            // 4. ВКЛАДКА НАКЛАДНЫЕ (ПН-4)
+            // 4. ВКЛАДКА НАКЛАДНЫЕ (ТН-2)
             tabWaybillsPanel = new StackPanel { Visibility = Visibility.Collapsed };
             BuildWaybillsTab(tabWaybillsPanel);
             mainStack.Children.Add(tabWaybillsPanel);

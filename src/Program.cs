@@ -25,7 +25,7 @@ namespace GovPortalsApp
                 try
                 {
                     var errPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Buhly_error.log");
-                    System.IO.File.AppendAllText(errPath, $"{DateTime.Now} - EXCEPTION: {ex.ToString()}\r\n");
+                    System.IO.File.AppendAllText(errPath, $"{DateTime.Now} - EXCEPTION: {ex}\r\n");
                 }
                 catch { }
                 System.Windows.MessageBox.Show("Ошибка запуска Buhly:\n" + ex.Message, "Buhly", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);

@@ -62,7 +62,7 @@ namespace GovPortalsApp
                 if (total <= 0) return 0;
                 // Share of sales among all sale and return rows, rounded to one decimal: 7 sales
                 // and 3 returns give 70.0.
-                return Math.Round((decimal)SaleQty * 100m / total, 1);
+                return Math.Round(SaleQty * 100m / total, 1);
             }
         }
     }
